@@ -38,7 +38,7 @@ namespace Desktop
         /// Base URL that Log builds its report address on; the city then picks which log page on it
         /// is used.
         /// </summary>
-        private static string updateDomain = "https://updates.example/";
+        private static string updateDomain = Properties.Settings.Default.UpdateDomain;
 
         private static string smartpointFolder = string.Empty;
 
@@ -209,6 +209,7 @@ namespace Desktop
                 service.currentVersion = currentVersion;
                 service.updaterFile = updaterFile;
                 service.lastFlash = lastFlash;
+                service.updateDomain = updateDomain;
                 // These run as endless loops on the thread pool. The CheckViewpointProcess loop
                 // ends the whole program once the booking client is gone.
                 ThreadPool.QueueUserWorkItem(CheckSSLServiceStatus, 5000);
@@ -437,7 +438,7 @@ namespace Desktop
                 string content;
                 using (HttpClient client = new HttpClient())
                 {
-                    content = await client.GetStringAsync("https://agency-lookup.example/GetCityByClientId.aspx?Id=" + clientID);
+                    content = await client.GetStringAsync(Properties.Settings.Default.LookupDomain + "GetCityByClientId.aspx?Id=" + clientID);
                 }
                 if (string.IsNullOrEmpty(Regex.Match(content, "id=\"lblCity\">(?<city>[A-Z]{3})<\\/span>").Groups["city"].Value))
                 {
@@ -474,7 +475,7 @@ namespace Desktop
                 string content;
                 using (HttpClient client = new HttpClient())
                 {
-                    content = await client.GetStringAsync("https://agency-lookup.example/GetPccByClientId.aspx?Id=" + clientID);
+                    content = await client.GetStringAsync(Properties.Settings.Default.LookupDomain + "GetPccByClientId.aspx?Id=" + clientID);
                 }
                 if (string.IsNullOrEmpty(Regex.Match(content, "<span id=\"lblPcc\">(?<pcc>[A-Z0-9]{3,4})<\\/span>").Groups["pcc"].Value))
                 {

@@ -12,5 +12,23 @@ namespace Desktop.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://updates.example/")]
+        public string UpdateDomain {
+            get {
+                return ((string)(this["UpdateDomain"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://agency-lookup.example/")]
+        public string LookupDomain {
+            get {
+                return ((string)(this["LookupDomain"]));
+            }
+        }
     }
 }
