@@ -111,7 +111,8 @@ namespace DesktopServices
             {
                 foreach (XmlElement file in GetUpdater().SelectNodes("/updater/file"))
                 {
-                    string path = smartpointFolder + file.GetAttribute("name");
+                    string name = file.GetAttribute("name");
+                    string path = smartpointFolder + name;
                     if (File.Exists(path) && string.Equals(MD5Of(path), file.GetAttribute("md5"), StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
@@ -119,7 +120,7 @@ namespace DesktopServices
                     byte[] data;
                     using (WebClient client = new WebClient())
                     {
-                        data = client.DownloadData(updateDomain + file.GetAttribute("name"));
+                        data = client.DownloadData(updateDomain + name);
                     }
                     try
                     {
