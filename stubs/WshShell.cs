@@ -13,6 +13,9 @@ namespace IWshRuntimeLibrary
         {
             return new WshShortcut(PathLink);
         }
+
+        // The vtable gaps of the COM interfaces stand for native slots only.
+        void IWshShell._VtblGap1_4() { }
     }
 
     public class WshShortcut : IWshShortcut
@@ -51,6 +54,14 @@ namespace IWshRuntimeLibrary
             }
             WorkingDirectory = (flags & HasWorkingDir) != 0 ? Text(data, flags, ref pos) : string.Empty;
         }
+
+        void IWshShortcut._VtblGap1_2() { }
+
+        void IWshShortcut._VtblGap2_5() { }
+
+        void IWshShortcut._VtblGap3_2() { }
+
+        void IWshShortcut._VtblGap4_1() { }
 
         public string FullName { get; }
 

@@ -6,13 +6,16 @@ namespace IWshRuntimeLibrary
 {
 	/// <summary>
 	/// Early-bound view of the Windows Script Host shell. It declares only CreateShortcut, which
-	/// returns the shortcut as an IDispatch object.
+	/// returns the shortcut as an IDispatch object. Each _VtblGap method stands for as many native
+	/// slots as its last number says, so each declared member calls its own slot.
 	/// </summary>
 	[ComImport]
 	[Guid("F935DC21-1CF0-11D0-ADB9-00C04FD58A0B")]
 	[TypeIdentifier]
 	public interface IWshShell
 	{
+		void _VtblGap1_4();
+
 		[MethodImpl(MethodImplOptions.InternalCall)]
 		[return: MarshalAs(UnmanagedType.IDispatch)]
 		[DispId(1002)]
@@ -38,6 +41,8 @@ namespace IWshRuntimeLibrary
 			get;
 		}
 
+		void _VtblGap1_2();
+
 		[DispId(1001)]
 		string Description
 		{
@@ -51,6 +56,8 @@ namespace IWshRuntimeLibrary
 			[param: MarshalAs(UnmanagedType.BStr)]
 			set;
 		}
+
+		void _VtblGap2_5();
 
 		[DispId(1005)]
 		string TargetPath
@@ -66,6 +73,8 @@ namespace IWshRuntimeLibrary
 			set;
 		}
 
+		void _VtblGap3_2();
+
 		[DispId(1007)]
 		string WorkingDirectory
 		{
@@ -79,6 +88,8 @@ namespace IWshRuntimeLibrary
 			[param: MarshalAs(UnmanagedType.BStr)]
 			set;
 		}
+
+		void _VtblGap4_1();
 
 		/// <summary>
 		/// Writes the .lnk file and replaces its whole content, which includes any bytes that were
