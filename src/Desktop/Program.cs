@@ -21,8 +21,7 @@ namespace Desktop
 {
     /// <summary>
     /// Process-wide launcher state. Startup fills these fields from the ini file, arguments and
-    /// lookups, and the two background lookups may overwrite them later, after Main has already
-    /// copied them into the Service.
+    /// the two background lookups, before Main copies them into the Service.
     /// </summary>
     internal static class Program
     {
@@ -180,16 +179,9 @@ namespace Desktop
                     {
                     }
                 }
-                // The lookups run in parallel with the steps below, so the Service may get the
-                // starting city and PCC values rather than the looked-up ones.
-                ThreadPool.QueueUserWorkItem(async delegate
-                {
-                    await CheckCITY();
-                });
-                ThreadPool.QueueUserWorkItem(async delegate
-                {
-                    await CheckPCC();
-                });
+                // The lookups run in parallel with the steps below. The Service is filled only
+                // after both have ended, so it gets the looked-up city, PCC and updater file.
+                Task lookups = Task.WhenAll(Task.Run(CheckCITY), Task.Run(CheckPCC));
                 // An argument of 1 means one pass: wait 1 ms, make sure the tunnel service is
                 // started, then return.
                 CheckSSLServiceStatus(1);
@@ -199,6 +191,7 @@ namespace Desktop
                 KillDesktopProcesses();
                 KillGalileoProcesses(killOtherProcess);
                 ChangeShortcut();
+                lookups.Wait();
                 Service service = new Service();
                 service.smartpointFolder = smartpointFolder;
                 service.clientID = clientID;
@@ -412,8 +405,9 @@ namespace Desktop
                         if (sc.Status == ServiceControllerStatus.Stopped || sc.Status == ServiceControllerStatus.StopPending)
                         {
                             sc.Start();
-                            // Blocks with no timeout until the service reports Running.
-                            sc.WaitForStatus(ServiceControllerStatus.Running);
+                            // Waits up to 30 seconds for the service to report Running; a
+                            // timeout is swallowed like any other error.
+                            sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                         }
                     }
                 }
@@ -512,8 +506,8 @@ namespace Desktop
             }
             catch
             {
-                // A failure here changes the city, not the PCC, so myPCC keeps its previous value.
-                myCity = "YYYY";
+                // A failure marks the PCC "YYYY", as CheckCITY marks the city.
+                myPCC = "YYYY";
             }
         }
 
