@@ -20,8 +20,6 @@ namespace Desktop.Tests
                 place.Write("clients.txt", "2001\tPNH\tAB1\n");
                 place.Write("machine/dat32com.ini", "[DefaultConnection]\r\nClient Identifier=2001\r\nPCC=ZZZZ\r\nDerivedFrom=Agency\r\n\r\n[Agency]\r\nPCC=ZZZZ\r\n");
                 place.Write("updates/khupdater.xml", Place.Updater());
-                // FinishPendingTasks waits a second, so the lookups end before Main hands the fields on.
-                place.Write("sw/pendingupdates.txt", "");
 
                 place.Start();
 
