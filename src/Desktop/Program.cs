@@ -132,7 +132,6 @@ namespace Desktop
                             // Self-copy mode: args[1] is the install folder and needs a trailing
                             // backslash. The code waits until no "desktop" process is left,
                             // including any that share this process's name.
-                            DateTime start = DateTime.Now;
                             while (Process.GetProcessesByName("desktop").Length != 0)
                             {
                                 Thread.Sleep(100);
@@ -233,8 +232,7 @@ namespace Desktop
                 string startupFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Microsoft\\Internet Explorer\\Quick Launch";
                 string[] files = Directory.GetFiles(startupFolder);
                 IWshShell shell = new WshShell();
-                string[] array = files;
-                foreach (string file in array)
+                foreach (string file in files)
                 {
                     if (!file.ToLower().EndsWith(".lnk"))
                     {
@@ -268,8 +266,7 @@ namespace Desktop
                 string desktopFolder = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 string[] files2 = Directory.GetFiles(desktopFolder);
                 IWshShell shell2 = new WshShell();
-                string[] array2 = files2;
-                foreach (string file2 in array2)
+                foreach (string file2 in files2)
                 {
                     if (!file2.ToLower().EndsWith(".lnk"))
                     {
@@ -320,8 +317,7 @@ namespace Desktop
             // The list is deleted before the copies start. Any file that fails is added back to
             // it, so it is tried again on the next start.
             File.Delete(AppDomain.CurrentDomain.BaseDirectory + "pendingupdates.txt");
-            string[] array = files;
-            foreach (string file in array)
+            foreach (string file in files)
             {
                 try
                 {
@@ -371,8 +367,7 @@ namespace Desktop
                     return;
                 }
                 Process[] processes = Process.GetProcesses();
-                Process[] array = Process.GetProcesses();
-                foreach (Process p in array)
+                foreach (Process p in processes)
                 {
                     if (p.ProcessName.ToLower() == "travelport.smartpoint.app" || p.ProcessName.ToLower() == "hcmmux" || p.ProcessName.ToLower() == "viewpoint" || p.ProcessName.ToLower() == "viewpointlistener")
                     {
