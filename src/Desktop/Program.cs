@@ -119,7 +119,7 @@ namespace Desktop
                     // program silently.
                     if (args[0].ToLower().Substring(0, 6) != "advert")
                     {
-                        if (!(args[0].ToLower().Substring(0, 6) == "newver"))
+                        if (args[0].ToLower().Substring(0, 6) != "newver")
                         {
                             if (args[0].ToLower().Substring(0, 6) == "https:")
                             {
@@ -240,7 +240,7 @@ namespace Desktop
                     }
                     IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(file);
                     string path = shortcut.TargetPath;
-                    if (!(path.ToLower() == lo.SWDIR.ToLower() + "viewpoint.exe"))
+                    if (path.ToLower() != lo.SWDIR.ToLower() + "viewpoint.exe")
                     {
                         continue;
                     }
@@ -484,7 +484,7 @@ namespace Desktop
                 }
                 // Stops here when the code is either "XXXX" or "ZZZZ", so placeholder values never
                 // reach the ini file.
-                if (!(myPCC != "XXXX") || !(myPCC != "ZZZZ"))
+                if (myPCC == "XXXX" || myPCC == "ZZZZ")
                 {
                     return;
                 }
@@ -493,7 +493,7 @@ namespace Desktop
                 GetPrivateProfileString("DefaultConnection", "DerivedFrom", "XXX", retVal, retVal.Capacity, lo.MachineDir + "dat32com.ini");
                 // "XXX" means there is no DerivedFrom key. When the key exists, its value names a
                 // section whose PCC is kept in step as well.
-                if (!(retVal.ToString() == "XXX"))
+                if (retVal.ToString() != "XXX")
                 {
                     string configName = retVal.ToString();
                     WritePrivateProfileStringA(configName, "PCC", myPCC, lo.MachineDir + "dat32com.ini");
