@@ -229,8 +229,8 @@ namespace Desktop
         {
             try
             {
-                string startupFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Microsoft\\Internet Explorer\\Quick Launch";
-                string[] files = Directory.GetFiles(startupFolder);
+                string quickLaunchFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Microsoft\\Internet Explorer\\Quick Launch";
+                string[] files = Directory.GetFiles(quickLaunchFolder);
                 IWshShell shell = new WshShell();
                 foreach (string file in files)
                 {
@@ -264,21 +264,21 @@ namespace Desktop
             try
             {
                 string desktopFolder = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                string[] files2 = Directory.GetFiles(desktopFolder);
-                IWshShell shell2 = new WshShell();
-                foreach (string file2 in files2)
+                string[] files = Directory.GetFiles(desktopFolder);
+                IWshShell shell = new WshShell();
+                foreach (string file in files)
                 {
-                    if (!file2.ToLower().EndsWith(".lnk"))
+                    if (!file.ToLower().EndsWith(".lnk"))
                     {
                         continue;
                     }
-                    IWshShortcut shortcut2 = (IWshShortcut)shell2.CreateShortcut(file2);
-                    string path2 = shortcut2.TargetPath;
-                    if (path2.ToLower() == lo.SWDIR.ToLower() + "viewpoint.exe")
+                    IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(file);
+                    string path = shortcut.TargetPath;
+                    if (path.ToLower() == lo.SWDIR.ToLower() + "viewpoint.exe")
                     {
-                        File.Delete(file2);
+                        File.Delete(file);
                     }
-                    else if (path2.ToLower().EndsWith("desktop.exe"))
+                    else if (path.ToLower().EndsWith("desktop.exe"))
                     {
                         exists = true;
                     }
@@ -287,16 +287,16 @@ namespace Desktop
                 {
                     return;
                 }
-                IWshShortcut link = (IWshShortcut)shell2.CreateShortcut(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + "\\Galileo Desktop.lnk");
+                IWshShortcut link = (IWshShortcut)shell.CreateShortcut(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + "\\Galileo Desktop.lnk");
                 link.TargetPath = lo.SWDIR + "Desktop.exe";
                 link.WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 link.Description = "Launch Travelport Smartpoint";
                 link.Save();
-                using (FileStream fs2 = new FileStream(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + "\\Galileo Desktop.lnk", FileMode.Open, FileAccess.ReadWrite))
+                using (FileStream fs = new FileStream(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + "\\Galileo Desktop.lnk", FileMode.Open, FileAccess.ReadWrite))
                 {
-                    fs2.Seek(21L, SeekOrigin.Begin);
-                    fs2.WriteByte(34);
-                    fs2.Close();
+                    fs.Seek(21L, SeekOrigin.Begin);
+                    fs.WriteByte(34);
+                    fs.Close();
                 }
             }
             catch
